@@ -46,7 +46,7 @@ namespace BelowTheKeel
                 // Move the meshes of the ship (or the omens) onto that layer, skipping water masks, shadow blobs and particles.
                 var moved = new System.Collections.Generic.List<(GameObject go, int layer)>();
                 // Plain mode never touches ship, but cut mode without omens needs a ship.
-                foreach (var r in (omens ? Visuals.Renderers() : ship.GetComponentsInChildren<Renderer>()))
+                foreach (var r in (omens ? Visuals.Renderers().ToArray() : ship.GetComponentsInChildren<Renderer>()))
                     if (r is MeshRenderer || r is SkinnedMeshRenderer)
                     {
                         string sh = r.sharedMaterial != null && r.sharedMaterial.shader != null ? r.sharedMaterial.shader.name : "";
