@@ -42,7 +42,7 @@ namespace BelowTheKeel
         /// </summary>
         internal static string Show(Player player, Ship ship, float raise = 0, float further = 0)
         {
-            if (_current != null) Destroy(_current.gameObject);
+            if (_current != null) DestroyImmediate(_current.gameObject);
             var fwd = player.transform.forward; fwd.y = 0f;
             fwd.Normalize();
             // Only the horizontal facing counts, so looking up or down doesn't tilt the probe line

@@ -26,6 +26,7 @@ namespace HeaveHo.Shared
             _rpc = guid + ".ServerSettings";
             _config = config;
             _log = log;
+            Register();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description, AcceptableValueBase acceptableValues = null)
@@ -41,14 +42,7 @@ namespace HeaveHo.Shared
         /// </summary>
         public void Update()
         {
-            if (_disposed || ZNet.instance == null || ZRoutedRpc.instance == null) return;
-            if (_registered != ZRoutedRpc.instance)
-            {
-                _registered = ZRoutedRpc.instance;
-                _registered.Register<ZPackage>(_rpc, Receive);
-                _sent.Clear();
-            }
-            if (!ZNet.instance.IsServer()) return;
+            if (!Register() || !ZNet.instance.IsServer()) return;
             List<ZNetPeer> peers = ZNet.instance.GetPeers();
             _sent.RemoveWhere(uid => !peers.Exists(p => p.m_uid == uid));
             foreach (ZNetPeer peer in peers)
@@ -64,6 +58,17 @@ namespace HeaveHo.Shared
                 }
                 _registered.InvokeRoutedRPC(peer.m_uid, _rpc, pkg);
             }
+        }
+
+        // Registers the call with the game's routed calls, once for each; false while there are none.
+        private bool Register()
+        {
+            if (_disposed || ZNet.instance == null || ZRoutedRpc.instance == null) return false;
+            if (_registered == ZRoutedRpc.instance) return true;
+            _registered = ZRoutedRpc.instance;
+            _registered.Register<ZPackage>(_rpc, Receive);
+            _sent.Clear();
+            return true;
         }
 
         private void Receive(long sender, ZPackage pkg)

@@ -93,8 +93,11 @@ public sealed class ZNetPeer
         try
         {
             if (m_socket.Client.Poll(0, SelectMode.SelectRead) && m_socket.Available == 0) return false;
-            var chunk = new byte[m_socket.Available];
-            _buffer.AddRange(chunk[..m_socket.GetStream().Read(chunk)]);
+            if (m_socket.Available > 0)
+            {
+                var chunk = new byte[m_socket.Available];
+                _buffer.AddRange(chunk[..m_socket.GetStream().Read(chunk)]);
+            }
         }
         catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException) { return false; }
         while (_buffer.Count >= 4 && _buffer.Count >= 4 + BitConverter.ToInt32(_buffer.ToArray(), 0))
