@@ -20,16 +20,17 @@ public sealed class ZoneSystem : MonoBehaviour
 public sealed class WorldGenerator
 {
     public static WorldGenerator instance;
-    // The island: its middle and its radius at the sea floor.
+    // The island: its middle and the radius of its cliffs.
     static readonly Vector3 Island = new Vector3(100f, 0f, -50f);
-    const float IslandRadius = 600f;
+    const float IslandRadius = 300f;
 
-    // The sea floor lies about 30 m under the water, rolling a few metres; the island rises to 60 m at its middle.
+    // The sea floor lies about 30 m under the water, rolling a few metres; the island stands 10 m out of it,
+    // its cliffs falling to the floor within 80 m.
     public float GetHeight(float wx, float wy)
     {
         float floor = 3f * Mathf.Sin(wx / 370f) * Mathf.Cos(wy / 290f);
         float d = Vector3.Distance(new Vector3(wx, 0f, wy), Island);
-        return Mathf.Max(floor, 60f * (1f - d / IslandRadius));
+        return Mathf.Max(floor, Mathf.Min(40f, 40f + (IslandRadius - d) * 0.5f));
     }
 
     public Heightmap.Biome GetBiome(Vector3 point) =>
