@@ -537,7 +537,7 @@ namespace BelowTheKeel
             // The depth defaults to a value from 6.25 to 6.75.
             if (float.IsNaN(depth)) depth = 6.25f + (float)rng.NextDouble() * 0.5f;
             var pos = ship.transform.position;
-            var eye = Visuals.Spawn("Eye", pos, Quaternion.identity, 27f);
+            var eye = Visuals.Spawn("Eye", pos, Quaternion.identity, FreezeAt >= 0f ? 61f : 27f);
             // The eye is placed to the left or right by half the width times a factor. With width
             // 36 the factor is 1.15 to 1.5, which gives 20.7 to 27. In Show mode it is 11.5 times,
             // which gives 207.

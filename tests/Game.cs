@@ -38,8 +38,12 @@ namespace BelowTheKeel.Tests
             File.WriteAllText(ConfigPath, cfg);
         }
 
+        // The plug-in's own objects that no other of its objects holds.
         public static IEnumerable<GameObject> Omens() =>
-            Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name.StartsWith("BelowTheKeel_") && g.activeInHierarchy);
+            Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name.StartsWith("BelowTheKeel_") && g.activeInHierarchy
+                && !Held(g.transform.parent));
+
+        static bool Held(Transform t) => t != null && (t.name.StartsWith("BelowTheKeel_") || Held(t.parent));
 
         public void Dispose()
         {
