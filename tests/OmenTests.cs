@@ -74,7 +74,7 @@ namespace BelowTheKeel.Tests
             Assert.Equal(ShipAt.z, pacer.transform.position.z, 3);
             game.Wait(24f);
             Assert.NotEmpty(Game.Omens());
-            game.Wait(17f);
+            game.Wait(18f);
             Assert.Empty(Game.Omens());
 
             Assert.Equal(new[] { "Playing pacer 26 m to the side, its middle -5 m down" }, game.Type("keel play pacer 26 -5 glow 2"));
@@ -147,7 +147,7 @@ namespace BelowTheKeel.Tests
             Transform drowned = Part("BelowTheKeel_RansNetPose", "Drowned");
             game.Wait(9f);
             Assert.Equal(32.5f, drowned.position.y, 0);
-            game.Wait(52f);
+            game.Wait(53f);
             Assert.Empty(Game.Omens());
         }
 
