@@ -260,7 +260,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position, scale = lossyScale;

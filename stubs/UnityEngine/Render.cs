@@ -160,7 +160,6 @@ namespace UnityEngine
         public Color GetColor(int id) => Get<Color>(id);
         public void SetTexture(string name, Texture value) => _values[Shader.PropertyToID(name)] = value;
         public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name));
-        public void SetFloat(string name, float value) => _values[Shader.PropertyToID(name)] = value;
         public float GetFloat(string name) => Get<float>(Shader.PropertyToID(name));
         public Vector4 GetVector(string name) => Get<Vector4>(Shader.PropertyToID(name));
     }
@@ -189,7 +188,6 @@ namespace UnityEngine
         }
 
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, pixels.Length);
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply(bool updateMipmaps = true) { }
 
         // Copies a rectangle of the active render texture to (x, y) of this one.

@@ -3,7 +3,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum LiquidType { All, Water, Tar }
+public enum LiquidType { All, Water }
 
 public sealed class Heightmap
 {
