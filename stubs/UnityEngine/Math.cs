@@ -138,10 +138,9 @@ namespace UnityEngine
             return AngleAxis(Vector3.Angle(a, b), axis);
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up)
+        public static Quaternion LookRotation(Vector3 forward)
         {
-            Vector3 f = forward.normalized, r = Vector3.Cross(up, f);
+            Vector3 f = forward.normalized, r = Vector3.Cross(Vector3.up, f);
             if (f.sqrMagnitude < 0.5f) return identity;
             if (r.sqrMagnitude < 1e-10f) return FromToRotation(Vector3.forward, f);
             r = r.normalized;

@@ -40,20 +40,22 @@ namespace UnityEngine
         // There are no scenes to load, so nothing is ever unloaded with one.
         public static void DontDestroyOnLoad(Object target) { }
 
-        internal virtual void DestroyNow()
+        internal virtual void DestroyNow() => MarkDestroyed();
+
+        internal void MarkDestroyed()
         {
             destroyed = true;
             All.Remove(this);
         }
 
-        // Copies the object and, for a game object, its whole hierarchy with every component.
+        // Copies a game object's whole hierarchy with every component.
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
+            var source = original as GameObject;
             GameObject copy = source.Copy(parent);
             copy.name = source.name + "(Clone)";
             Engine.Wake(copy);
-            return original is GameObject ? copy as T : copy.GetComponent(original.GetType()) as T;
+            return copy as T;
         }
     }
 
@@ -61,8 +63,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool _active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -98,7 +98,6 @@ namespace UnityEngine
             if (c is MonoBehaviour m) Engine.Scripts.Add(m);
         }
 
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -160,8 +159,7 @@ namespace UnityEngine
             foreach (GameObject go in all)
             {
                 foreach (Component c in go.components) c.MarkDestroyed();
-                go.destroyed = true;
-                All.Remove(go);
+                go.MarkDestroyed();
             }
         }
     }
@@ -184,12 +182,6 @@ namespace UnityEngine
             c.destroyed = false;
             All.Add(c);
             return c;
-        }
-
-        internal void MarkDestroyed()
-        {
-            destroyed = true;
-            All.Remove(this);
         }
 
         internal override void DestroyNow()
@@ -293,14 +285,8 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
-        // A child by name, or by a path of names split by '/'.
-        public Transform Find(string path)
-        {
-            Transform t = this;
-            foreach (string part in path.Split('/'))
-                if ((t = t.children.FirstOrDefault(c => c.name == part)) == null) return null;
-            return t;
-        }
+        // The child of that name.
+        public Transform Find(string name) => children.FirstOrDefault(c => c.name == name);
     }
 
     public static class Time
@@ -329,7 +315,8 @@ namespace UnityEngine
                 foreach (MonoBehaviour m in Scripts.ToArray())
                     if (!m.destroyed && m.awoken && m.enabled && m.gameObject.activeInHierarchy) Call(m, step);
             // Destroys asked for while these are carried out (by an OnDestroy) go in the same frame.
-            for (var due = new List<(Object obj, float due)>(); (due = Pending.FindAll(p => p.due <= Time.time)).Count > 0;)
+            List<(Object obj, float due)> due;
+            while ((due = Pending.FindAll(p => p.due <= Time.time)).Count > 0)
             {
                 Pending.RemoveAll(p => p.due <= Time.time);
                 foreach (var (obj, _) in due) Object.DestroyImmediate(obj);
@@ -360,6 +347,6 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All.OfType<T>().Where(o => !o.destroyed).ToArray();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All.OfType<T>().ToArray();
     }
 }

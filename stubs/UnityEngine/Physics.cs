@@ -5,10 +5,10 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public class Collider : Component
+    public abstract class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        internal virtual Bounds WorldBox => new Bounds(transform.position, Vector3.zero);
+        internal abstract Bounds WorldBox { get; }
     }
 
     public sealed class BoxCollider : Collider

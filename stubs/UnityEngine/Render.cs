@@ -8,14 +8,14 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cylinder = 2, Cube }
     public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
-    public enum CameraClearFlags { Skybox = 1, SolidColor, Depth, Nothing }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
+    public enum TextureFormat { RGB24 = 3, RGBA32 }
     public enum RenderTextureFormat { ARGB32 }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public static class RenderSettings
     {
@@ -319,6 +319,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum ShadowCastingMode { Off, On }
+    public enum ShaderPropertyType { Color, Vector, Float, Texture = 4 }
 }

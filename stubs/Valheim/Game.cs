@@ -65,9 +65,8 @@ public sealed class Terminal : MonoBehaviour
 
     public sealed class ConsoleEventArgs
     {
-        public ConsoleEventArgs(string line, Terminal context) { FullLine = line; Args = line.Split(' '); Context = context; }
+        public ConsoleEventArgs(string line, Terminal context) { Args = line.Split(' '); Context = context; }
         public string[] Args { get; }
-        public string FullLine { get; }
         public Terminal Context { get; }
     }
 
@@ -75,14 +74,10 @@ public sealed class Terminal : MonoBehaviour
     {
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             this.action = action;
             commands[command.ToLowerInvariant()] = this;
         }
 
-        public string Command { get; }
-        public string Description { get; }
         internal readonly ConsoleEvent action;
     }
 

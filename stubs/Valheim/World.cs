@@ -7,7 +7,7 @@ public enum LiquidType { All, Water }
 
 public sealed class Heightmap
 {
-    public enum Biome { None = 0, Meadows = 1, Ocean = 256 }
+    public enum Biome { Meadows = 1, Ocean = 256 }
 }
 
 public sealed class ZoneSystem : MonoBehaviour
@@ -46,21 +46,20 @@ public static class Floating
 public sealed class EnvSetup
 {
     public string m_name;
-    public float m_fogDensityDay;
 }
 
 public sealed class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
     const double DayLength = 1800;
-    readonly EnvSetup m_current = new EnvSetup { m_name = "Clear", m_fogDensityDay = 0.008f };
+    readonly EnvSetup m_current = new EnvSetup { m_name = "Clear" };
 
     void Awake()
     {
         instance = this;
         RenderSettings.fog = true;
         RenderSettings.fogMode = FogMode.Exponential;
-        RenderSettings.fogDensity = m_current.m_fogDensityDay;
+        RenderSettings.fogDensity = 0.008f;
     }
 
     public EnvSetup GetCurrentEnvironment() => m_current;
