@@ -143,21 +143,21 @@ internal static class Commands
                     // 6-7 m.
                     float depth = a.Length > 4 && float.TryParse(a[4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float dv2) ? dv2 : float.NaN;
                     EyeOmen.Play(ship, (uint)Random.Range(int.MinValue, int.MaxValue), Mathf.Clamp(w, 2f, 120f), depth);
-                    t.AddString($"Playing eye, {w:0} m across, top {(!float.IsNaN(depth) ? depth.ToString("0.#") + " m" : "6-7 m")} down");
+                    t.AddString($"Playing eye, {Mathf.Clamp(w, 2f, 120f):0} m across, top {(!float.IsNaN(depth) ? depth.ToString("0.#") + " m" : "6-7 m")} down");
                     break;
                 }
                 // keel play pacer 26: the pacer 26 m off the side; keel play pacer 26 -5: and how far down its middle is.
                 if (o is PacerOmen && a.Length > 3)
                 {
-                    float side = float.Parse(a[3], System.Globalization.CultureInfo.InvariantCulture);
-                    // A "glow" in fourth place means no depth was given.
-                    float depth = a.Length > 4 && a[4] != "glow" ? float.Parse(a[4], System.Globalization.CultureInfo.InvariantCulture) : float.NaN;
+                    float side = a[3] != "glow" ? float.Parse(a[3], System.Globalization.CultureInfo.InvariantCulture) : float.NaN;
+                    // A "glow" in third or fourth place means no side or depth was given.
+                    float depth = a.Length > 4 && a[3] != "glow" && a[4] != "glow" ? float.Parse(a[4], System.Globalization.CultureInfo.InvariantCulture) : float.NaN;
                     // keel play pacer 26 -5 glow 1: and the strength of its glow.
                     int gi = System.Array.IndexOf(a, "glow");
                     PacerOmen.Glow = gi > 0 && a.Length > gi + 1 ? float.Parse(a[gi + 1], System.Globalization.CultureInfo.InvariantCulture) : 1f;
                     try { PacerOmen.Play(ship, (uint)Random.Range(int.MinValue, int.MaxValue), side, depth); }
                     finally { PacerOmen.Glow = 1f; }
-                    t.AddString($"Playing pacer {side:0} m to the side" + (float.IsNaN(depth) ? "" : $", its middle {depth:0.#} m down"));
+                    t.AddString("Playing pacer" + (float.IsNaN(side) ? "" : $" {side:0} m to the side") + (float.IsNaN(depth) ? "" : $", its middle {depth:0.#} m down"));
                     break;
                 }
                 // keel play ransnet side -10: the net 10 m to one side; side 10: on the other side.
@@ -177,7 +177,7 @@ internal static class Commands
                     // Keeps the sign as the side and clamps the distance to 4-200 m: near 2
                     // becomes 4 m to starboard, near -500 becomes 200 m to port.
                     HalfBoatOmen.Play(ship, (uint)Random.Range(int.MinValue, int.MaxValue), Mathf.Sign(side) * Mathf.Clamp(Mathf.Abs(side), 4f, 200f));
-                    t.AddString($"Half-boat holding {Mathf.Abs(side):0} m to {(side < 0 ? "port" : "starboard")} for a minute; ship at {ship.transform.position.x:0.0} {ship.transform.position.z:0.0}, heading {ship.transform.eulerAngles.y:0}");
+                    t.AddString($"Half-boat holding {Mathf.Clamp(Mathf.Abs(side), 4f, 200f):0} m to {(side < 0 ? "port" : "starboard")} for a minute; ship at {ship.transform.position.x:0.0} {ship.transform.position.z:0.0}, heading {ship.transform.eulerAngles.y:0}");
                     break;
                 }
                 o.Play(ship, (uint)Random.Range(int.MinValue, int.MaxValue));

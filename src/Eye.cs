@@ -324,7 +324,7 @@ namespace BelowTheKeel
             // This is the preferred bend: out to the arm's own side and downward.
             var fallback = (side * arm.Side + Vector3.down * 0.6f).normalized;
             var axis = Vector3.Cross(dir, fallback).normalized;
-            var elbow = shoulder + Quaternion.AngleAxis(-angle * Mathf.Rad2Deg,
+            var elbow = shoulder + Quaternion.AngleAxis(angle * Mathf.Rad2Deg,
                 axis) * dir * upper;
             Point(arm.Upper, arm.Fore, elbow - shoulder);
             // The forearm is aimed after the upper arm has moved, so its position is the new

@@ -265,7 +265,7 @@ namespace BelowTheKeel
             // the hull rocks.
             _yawWobble = Mathf.Lerp(_yawWobble, (fore - aft) * 4f + 2f * Mathf.Sin(_age * 0.4f), k * 0.3f);
             // Going under, the bow dips by up to SinkTilt degrees on top of the wave pitch.
-            _boat.localRotation = Quaternion.Euler(_pitch - SinkTilt * Under(), _yawWobble, _roll);
+            _boat.localRotation = Quaternion.Euler(_pitch + SinkTilt * Under(), _yawWobble, _roll);
         }
 
         // Rowing is put onto the rest pose every frame instead of accumulated: an animator frame left over from

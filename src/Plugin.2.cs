@@ -10,6 +10,7 @@ internal static class Probe
     const float DiscSize = 5f;
     const float Seconds = 120f;
     static GameObject _root;
+    static readonly System.Collections.Generic.List<Material> Materials = new();
 
     // Two shaders to compare: a real lit one starboard, an unlit glow port.
     static Shader LitShader => FirstShader("Custom/Creature", "Legacy Shaders/Diffuse");
@@ -62,6 +63,9 @@ internal static class Probe
         // Nulling the field at once lets Show start a new root.
         if (_root != null) Object.Destroy(_root);
         _root = null;
+        // The discs' materials are made here and go with them, even when the root expired first.
+        foreach (var m in Materials) Object.Destroy(m);
+        Materials.Clear();
     }
 
     static void Disc(Vector3 local, Color color, Color glow)
@@ -79,6 +83,7 @@ internal static class Probe
         // `glow` has no other use, so the port discs show `color` unlit.
         var mat = new Material(glow != Color.black ? GlowShader : LitShader) { color = color };
         r.sharedMaterial = mat;
+        Materials.Add(mat);
         r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
     }
 }

@@ -187,7 +187,7 @@ namespace BelowTheKeel
             strand.name = "Rope";
             strand.transform.SetParent(transform, false);
             // Stretched along Y so that FromToRotation(up, -pull) lays it along the pull.
-            strand.transform.localScale = new Vector3(RopeThickness, HiddenDrop, RopeThickness);
+            strand.transform.localScale = new Vector3(RopeThickness, RopeLength, RopeThickness);
             var mesh = strand.GetComponent<MeshRenderer>();
             mesh.sharedMaterial = Look.Rope();
             mesh.shadowCastingMode = ShadowCastingMode.Off;

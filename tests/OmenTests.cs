@@ -129,6 +129,10 @@ namespace BelowTheKeel.Tests
             game.Wait(15f);
             Assert.Contains("Ran's Net: eyes open at 11.0 s", game.Log);
             Assert.True(net.GetComponentsInChildren<Light>()[0].intensity > 6f);
+            // Each rope is tied on between a body's toes and hangs down from there.
+            Transform[] toes = net.GetComponentsInChildren<Transform>().Where(t => t.name == "LeftFoot_end").ToArray();
+            Assert.All(net.GetComponentsInChildren<Transform>().Where(t => t.name == "Rope"),
+                rope => Assert.Contains(toes, toe => Vector3.Distance(toe.position, rope.position + rope.rotation * Vector3.up * rope.lossyScale.y / 2f) < 0.3f));
             game.Wait(20f);
             Assert.Contains("Ran's Net: left behind at", game.Log);
             Assert.All(net.GetComponentsInChildren<Light>(), l => Assert.Equal(0f, l.intensity));
@@ -163,9 +167,15 @@ namespace BelowTheKeel.Tests
             Assert.Equal(31.6f + 0.07f, hand.position.y, 1);
             Assert.Equal(1.54f, hand.position.x - ShipAt.x, 1);
             // A second pose takes the first one's place, and the player stays hidden.
-            game.Type("keel hands 0.2 0.1 marks");
+            game.Type("keel hands 0.2 -0.2 marks");
             game.Wait(1f);
             Assert.False(body.enabled);
+            // The elbow bends out to the arm's own side and down, off the line from the shoulder to the wrist.
+            hand = Part("BelowTheKeel_Hands", "RightHand");
+            Transform shoulder = Part("BelowTheKeel_Hands", "RightArm"), elbow = Part("BelowTheKeel_Hands", "RightForeArm");
+            Vector3 line = (hand.position - shoulder.position).normalized, bend = elbow.position - shoulder.position;
+            Vector3 off = bend - line * Vector3.Dot(bend, line);
+            Assert.True(off.y < 0f && Vector3.Dot(off, Player.m_localPlayer.transform.right) > 0.1f);
             Assert.Equal(2, Game.Omens().Single().GetComponentsInChildren<Transform>().Count(t => t.name == "Sphere"));
             game.Wait(60f);
             Assert.True(body.enabled);
