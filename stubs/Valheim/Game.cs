@@ -37,7 +37,6 @@ public sealed class EnemyHud : MonoBehaviour
 
     public sealed class HudData
     {
-        public Character m_character;
         public GameObject m_gui;
     }
 
@@ -51,7 +50,7 @@ public sealed class EnemyHud : MonoBehaviour
             if (c == null || c == Player.m_localPlayer || m_huds.ContainsKey(c)) continue;
             GameObject gui = Instantiate(m_baseHud, m_hudRoot.transform);
             gui.SetActive(true);
-            m_huds[c] = new HudData { m_character = c, m_gui = gui };
+            m_huds[c] = new HudData { m_gui = gui };
         }
     }
 }

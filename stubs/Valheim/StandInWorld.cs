@@ -18,9 +18,7 @@ public static class StandInWorld
     };
     static readonly string[] Fingers = { "Index", "Middle", "Ring", "Pinky" };
 
-    // The game's console of this world.
-    public static Terminal Console { get; private set; }
-
+    // Gives the game's console of this world.
     public static Terminal Start(float x, float z, float speed, int serverPort = 0, int connectPort = 0)
     {
         foreach (GameObject old in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.transform.parent == null))
@@ -40,11 +38,11 @@ public static class StandInWorld
         main.AddComponent<ZoneSystem>();
         main.AddComponent<EnvMan>();
         WorldGenerator.instance = new WorldGenerator();
-        Console = main.AddComponent<Terminal>();
+        var console = main.AddComponent<Terminal>();
         Prefabs(main.AddComponent<ZNetScene>());
         Huds(main.AddComponent<EnemyHud>());
         if (serverPort == 0) Ship(x, z, speed);
-        return Console;
+        return console;
     }
 
     static Shader Shader(string name, params (string, ShaderPropertyType)[] properties) =>
