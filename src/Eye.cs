@@ -125,13 +125,13 @@ namespace BelowTheKeel
             var side = Vector3.Cross(Vector3.up, fwd);
             // With StandBack 0.42 and reach 0.04, the rim lies 0.46 ahead of the holder. The hands
             // sit 0.26 to either side of it, 0.52 apart.
-            var rim = base.transform.position + fwd * (railDist + reach);
+            var rim = transform.position + fwd * (railDist + reach);
             _railLeft = ship.InverseTransformPoint(
                 new Vector3(rim.x, railY, rim.z) - side * HandApart);
             _railRight = ship.InverseTransformPoint(
                 new Vector3(rim.x, railY, rim.z) + side * HandApart);
 
-            var look = Visuals.CloneLook("Player", base.transform, "Visual");
+            var look = Visuals.CloneLook("Player", transform, "Visual");
             if (look == null) return "Couldn't copy the player model.";
             // Animators are turned off, or they would overwrite the bones posed in LateUpdate.
             foreach (var anim in look.GetComponentsInChildren<Animator>(true))
@@ -153,15 +153,15 @@ namespace BelowTheKeel
             // the hull's yaw: stand it on that, and everything posed after is
             // in a frame that matches the world.
             _holder = new GameObject("Holder").transform;
-            _holder.SetParent(base.transform, false);
+            _holder.SetParent(transform, false);
             look.transform.SetParent(_holder, false);
             look.transform.localPosition = Vector3.zero;
             look.transform.localRotation = Quaternion.identity;
-            Transform ltoe = Find(look.transform, "LeftFoot"),
-                      ltip = Find(look.transform, "LeftToeBase");
-            if (ltoe != null && ltip != null)
+            Transform foot = Find(look.transform, "LeftFoot"),
+                      toe = Find(look.transform, "LeftToeBase");
+            if (foot != null && toe != null)
             {
-                var forward = ltip.position - ltoe.position; forward.y = 0f;
+                var forward = toe.position - foot.position; forward.y = 0f;
                 if (forward.sqrMagnitude > 1e-6f)
                     look.transform.localRotation = Quaternion.FromToRotation(
                         _holder.InverseTransformDirection(forward.normalized),
@@ -173,30 +173,30 @@ namespace BelowTheKeel
             _head = B("Head");
             // Side is -1 for the left arm and +1 for the right. It picks the rail point and
             // mirrors the elbow, thumb and palm-normal directions.
-            foreach (var side2 in new[] { "Left", "Right" })
+            foreach (var sideName in new[] { "Left", "Right" })
             {
                 var arm = new Arm
                 {
-                    Upper = B(side2 + "Arm"), Fore = B(side2 + "ForeArm"),
-                    Hand = B(side2 + "Hand"),
-                    Side = side2 == "Left" ? -1f : 1f
+                    Upper = B(sideName + "Arm"), Fore = B(sideName + "ForeArm"),
+                    Hand = B(sideName + "Hand"),
+                    Side = sideName == "Left" ? -1f : 1f
                 };
                 if (arm.Upper == null || arm.Fore == null || arm.Hand == null)
                     return "The player model is missing arm bones.";
                 foreach (var f in new[] { "Index", "Middle", "Ring", "Pinky" })
                 {
-                    var names = new[] { B(side2 + "Hand" + f + "1"),
-                                        B(side2 + "Hand" + f + "2"),
-                                        B(side2 + "Hand" + f + "3") };
+                    var bones = new[] { B(sideName + "Hand" + f + "1"),
+                                        B(sideName + "Hand" + f + "2"),
+                                        B(sideName + "Hand" + f + "3") };
                     // Only complete three-bone fingers are kept, so list indices are positions
                     // among the fingers that were found, not fixed names.
-                    if (names[0] != null && names[1] != null && names[2] != null)
-                        arm.Fingers.Add(names);
+                    if (bones[0] != null && bones[1] != null && bones[2] != null)
+                        arm.Fingers.Add(bones);
                 }
                 // Thumb bones may be null here. LateUpdate poses the thumb only when all three
                 // exist.
-                arm.Thumb = new[] { B(side2 + "HandThumb1"), B(side2 + "HandThumb2"),
-                                    B(side2 + "HandThumb3") };
+                arm.Thumb = new[] { B(sideName + "HandThumb1"), B(sideName + "HandThumb2"),
+                                    B(sideName + "HandThumb3") };
                 _arms.Add(arm);
             }
             // The arms are checked inside the loop, and the spine and head here, because
@@ -215,7 +215,7 @@ namespace BelowTheKeel
                 dot.transform.localPosition = pos;
                 dot.transform.localScale = Vector3.one * 0.06f;
                 dot.GetComponent<Renderer>().sharedMaterial = Look.Rope();
-                dot.transform.SetParent(base.transform, true);
+                dot.transform.SetParent(transform, true);
             }
 
             // Only renderers that were on get hidden and recorded, so OnDestroy turns back on just
@@ -239,7 +239,7 @@ namespace BelowTheKeel
 
             // Start every frame from the rest pose, then pose on top of it.
             foreach (var kvp in _rest) kvp.Key.localRotation = kvp.Value;
-            var ship = base.transform.parent;
+            var ship = transform.parent;
             // If the ship is gone, the pose can't be placed, so it ends early.
             if (ship == null) { Destroy(gameObject); return; }
             _out = ship.TransformDirection(_outLocal);
@@ -322,8 +322,8 @@ namespace BelowTheKeel
                 (upper * upper + reach * reach - forearm * forearm)
                 / (2f * upper * reach), -1f, 1f));
             // This is the preferred bend: out to the arm's own side and downward.
-            var fallback = (side * arm.Side + Vector3.down * 0.6f).normalized;
-            var axis = Vector3.Cross(dir, fallback).normalized;
+            var bend = (side * arm.Side + Vector3.down * 0.6f).normalized;
+            var axis = Vector3.Cross(dir, bend).normalized;
             var elbow = shoulder + Quaternion.AngleAxis(angle * Mathf.Rad2Deg,
                 axis) * dir * upper;
             Point(arm.Upper, arm.Fore, elbow - shoulder);
@@ -519,7 +519,7 @@ namespace BelowTheKeel
         internal const float Width = 36f;
         internal static bool Classic; // build the classic form instead of the main one
         internal static bool Show;    // steered: the dead-ahead look, for stage
-        internal static float FreezeAt = -1f; // >=0: hold the nth pose (F9)
+        internal static float FreezeAt = -1f; // >= 0: hold the eye at this many seconds in
         internal override string Name => "eye";
         protected override ConfigEntry<bool> Setting => Plugin.Eye;
 

@@ -62,8 +62,8 @@ internal sealed class EyeBody : MonoBehaviour
     // built from meshes by EyeMeshes
     private Transform _socket;   // follows the ship's side
     private Transform _ball;     // turns toward the local player
-    private Transform _lidA;      // the upper lid
-    private Transform _lidB;      // the lower lid
+    private Transform _upperLid;  // the upper lid
+    private Transform _lowerLid;  // the lower lid
 
     /// <summary>
     /// A non-negative freezeAt pins the age there, and the object then removes itself after 60 s of
@@ -98,10 +98,10 @@ internal sealed class EyeBody : MonoBehaviour
         Setup(h.GetComponent<MeshRenderer>(), hide);
 
         _ball = Part("Eyeball", EyeMeshes.Sphere(radius, 0f, 180f, 0f, 360f, true), EyeOmen.Classic ? Look.Eye() : Look.EyeFire());
-        _lidA = Part("LidA", EyeMeshes.Sphere(radius * LidGap, 0f, 180f, 0f, 180f, false), hide);
+        _upperLid = Part("LidA", EyeMeshes.Sphere(radius * LidGap, 0f, 180f, 0f, 180f, false), hide);
         // The lower lid spans only the upper polar half across the far azimuth half, so the two
         // lids meet without overlapping.
-        _lidB = Part("LidB", EyeMeshes.Sphere(radius * LidGap, 0f, 90f, 180f, 360f, false), hide);
+        _lowerLid = Part("LidB", EyeMeshes.Sphere(radius * LidGap, 0f, 90f, 180f, 360f, false), hide);
         // Zero dt places the socket and snaps the gaze at once, with no easing on the first frame.
         Place(0f);
     }
@@ -158,9 +158,9 @@ internal sealed class EyeBody : MonoBehaviour
         float open = Open();
         // A blink of 1 closes the lids fully even when the eye is wide open.
         float shut = open * (1f - Blink());
-        _lidA.localRotation = Quaternion.Euler(Mathf.Lerp(ShutUpper, OpenAngle, shut), 0f, 0f);
-        // 62 - 124 = -62, the lower lid's open angle, mirroring OpenAngle.
-        _lidB.localRotation = Quaternion.Euler(Mathf.Lerp(ShutLower, 62f - 124f, shut), 0f, 0f);
+        _upperLid.localRotation = Quaternion.Euler(Mathf.Lerp(ShutUpper, OpenAngle, shut), 0f, 0f);
+        // The lower lid opens to -OpenAngle, mirroring the upper one.
+        _lowerLid.localRotation = Quaternion.Euler(Mathf.Lerp(ShutLower, -OpenAngle, shut), 0f, 0f);
 
         // turn toward the local player's head, measured in the socket's frame and limited to MaxGaze
         Quaternion gaze = Quaternion.identity;
@@ -168,10 +168,10 @@ internal sealed class EyeBody : MonoBehaviour
         if (self != null && open > 0f)
         {
             Vector3 to = _socket.InverseTransformDirection(self.GetHeadPoint() - _ball.position);
-            Quaternion full = Quaternion.FromToRotation(Vector3.up, to), k = Quaternion.identity;
+            Quaternion full = Quaternion.FromToRotation(Vector3.up, to);
             // Scales the turn down to MaxGaze: a 70° full turn gives t = 35/70 = 0.5.
             float a = Quaternion.Angle(Quaternion.identity, full);
-            gaze = Quaternion.Slerp(k, full, a > MaxGaze ? MaxGaze / a : 1f);
+            gaze = Quaternion.Slerp(Quaternion.identity, full, a > MaxGaze ? MaxGaze / a : 1f);
         }
         // While shut the target is identity, so the eye eases back to straight ahead.
         _gaze = Quaternion.Slerp(_gaze, gaze, dt > 0f ? 1f - Mathf.Exp(-GazeLag * dt) : 1f);
