@@ -65,12 +65,12 @@ namespace BelowTheKeel
         {
             _boat = new GameObject("Wreck").transform;
             _boat.SetParent(transform, false);
-            Transform rib = new GameObject("Hull").transform;
-            rib.SetParent(_boat, false);
-            rib.localScale = Vector3.one * HullScale;
+            Transform hull = new GameObject("Hull").transform;
+            hull.SetParent(_boat, false);
+            hull.localScale = Vector3.one * HullScale;
             foreach (string name in Wreck)
             {
-                GameObject part = Visuals.CloneLook(name, rib);
+                GameObject part = Visuals.CloneLook(name, hull);
                 // Any missing piece fails the whole build, so the caller can drop the half-boat
                 // rather than show it incomplete.
                 if (part == null) return false;
@@ -132,8 +132,7 @@ namespace BelowTheKeel
             {
                 float s = side == "Left" ? -1f : 1f;
                 Leg(look, side + "UpLeg", side + "Leg", new Vector3(0.12f * s, -0.15f, 1f));
-                // Draft here only sets how far forward the shin leans; it is not a depth.
-                Leg(look, side + "Leg", side + "Foot", new Vector3(0.05f * s, -1f, Draft));
+                Leg(look, side + "Leg", side + "Foot", new Vector3(0.05f * s, -1f, 0.25f));
                 Leg(look, side + "Foot", side + "Foot_end", new Vector3(0f, -0.3f, 1f));
             }
             // Legs and head are optional and simply skipped when absent; the spine and both arms
@@ -149,11 +148,11 @@ namespace BelowTheKeel
 
         private void Leg(GameObject look, string bone, string child, Vector3 dir)
         {
-            Transform lower = Find(look.transform, bone);
-            Transform foot = Find(look.transform, child);
-            if (lower == null || foot == null) return;
-            _rest[lower] = lower.localRotation;
-            _legs.Add((lower, foot, dir.normalized));
+            Transform start = Find(look.transform, bone);
+            Transform end = Find(look.transform, child);
+            if (start == null || end == null) return;
+            _rest[start] = start.localRotation;
+            _legs.Add((start, end, dir.normalized));
         }
 
         private Transform Oar()
@@ -213,10 +212,10 @@ namespace BelowTheKeel
                                                   1f - Mathf.Exp(-0.3f * dt)).normalized;
             // Up crossed with the heading gives the ship's right; a negative _lateral puts her to
             // port.
-            Vector3 astern = Vector3.Cross(Vector3.up, _heading);
+            Vector3 side = Vector3.Cross(Vector3.up, _heading);
             // From ahead of her bow down past her stern, on a line alongside.
             float along = _hold ? 0f : Mathf.Lerp(_pass, -_pass, _age / _duration);
-            Vector3 hull = _ship.transform.position + _heading * along + astern * _lateral;
+            Vector3 hull = _ship.transform.position + _heading * along + side * _lateral;
             // Under() runs 1 to 0 to 1, so she starts and ends SinkDepth under her floating draft.
             hull.y = Floating.GetLiquidLevel(hull, 1f, LiquidType.Water) - Draft - SinkDepth * Under();
             transform.position = hull;
@@ -254,13 +253,13 @@ namespace BelowTheKeel
             float star = Floating.GetLiquidLevel(at + side * 1.0f, 1f, LiquidType.Water);
             // Fore and aft samples are 2.2 m apart each way, 4.4 m in all, so this is the true
             // slope angle, capped at 18 degrees.
-            float kPitch = Mathf.Clamp(Mathf.Atan2(aft - fore, 4.4f) * Mathf.Rad2Deg, -18f, 18f);
+            float wavePitch = Mathf.Clamp(Mathf.Atan2(aft - fore, 4.4f) * Mathf.Rad2Deg, -18f, 18f);
             // The port and starboard samples are 2 m apart; the roll is scaled down to 70% of the
             // slope.
-            float kRoll = Mathf.Clamp(Mathf.Atan2(star - port, 2f) * Mathf.Rad2Deg * 0.7f, -15f, 15f);
+            float waveRoll = Mathf.Clamp(Mathf.Atan2(star - port, 2f) * Mathf.Rad2Deg * 0.7f, -15f, 15f);
             float k = dt > 0f ? 1f - Mathf.Exp(-3f * dt) : 1f;
-            _pitch = Mathf.Lerp(_pitch, kPitch, k);
-            _roll = Mathf.Lerp(_roll, kRoll, k);
+            _pitch = Mathf.Lerp(_pitch, wavePitch, k);
+            _roll = Mathf.Lerp(_roll, waveRoll, k);
             // Eases at a third of the rate of pitch and roll, so the yaw wanders more slowly than
             // the hull rocks.
             _yawWobble = Mathf.Lerp(_yawWobble, (fore - aft) * 4f + 2f * Mathf.Sin(_age * 0.4f), k * 0.3f);
@@ -275,37 +274,37 @@ namespace BelowTheKeel
             foreach (KeyValuePair<Transform, Quaternion> bone in _rest) bone.Key.localRotation = bone.Value;
             // _stroke is the seconds per full stroke and must be above zero.
             float phase = _age / _stroke * Mathf.PI * 2f;
-            float pull = Mathf.Cos(phase), pul = Mathf.Sin(phase);
+            float pull = Mathf.Cos(phase), lift = Mathf.Sin(phase);
             // The rower's own space: bow direction, up and out, so one solved layout does for the way she heads.
-            Vector3 fwd = _rower.forward, up = _rower.up, outb = _rower.right;
+            Vector3 fwd = _rower.forward, up = _rower.up, outboard = _rower.right;
             // The grip point is set from the spine before the spine is bent, so the hands follow a
             // fixed path whatever the lean.
             Vector3 back = _spine.position + up * 0.35f;
             // Leans 8 degrees back to 16 degrees forward around the outboard axis, applied on top
             // of the reset rest pose.
-            _spine.rotation = Quaternion.AngleAxis(12f * pull + 4f, outb) * _spine.rotation;
+            _spine.rotation = Quaternion.AngleAxis(12f * pull + 4f, outboard) * _spine.rotation;
             foreach ((Transform bone, Transform child, Vector3 dir) leg in _legs)
                 Point(leg.bone, leg.child, _rower.TransformDirection(leg.dir));
             foreach (int sign in new[] { -1, 1 })
             {
-                Vector3 blade = back + fwd * (0.45f + Draft * pull)
-                    + up * (-0.20f + 0.08f * pul) + outb * (Draft * sign);
+                Vector3 blade = back + fwd * (0.45f + 0.25f * pull)
+                    + up * (-0.20f + 0.08f * lift) + outboard * (0.25f * sign);
                 // Oarlocks follow the wreck's pitch and roll through _boat, while the grip follows
                 // the rower, so the oar angle moves with the sea.
-                Vector3 lock_ = _boat.TransformPoint(new Vector3(0f, OarlockHeight * HullScale,
-                                                                 _seatZ + OarlockAft * HullScale)) + outb * (OarlockOut * HullScale * sign);
+                Vector3 oarlock = _boat.TransformPoint(new Vector3(0f, OarlockHeight * HullScale,
+                                                                   _seatZ + OarlockAft * HullScale)) + outboard * (OarlockOut * HullScale * sign);
                 Transform oar = sign < 0 ? _leftOar : _rightOar;
                 oar.position = blade;
                 // The oar's local +Y runs from the grip to the oarlock, along the shaft and blade
                 // built in Oar().
-                oar.rotation = Quaternion.FromToRotation(Vector3.up, lock_ - blade);
+                oar.rotation = Quaternion.FromToRotation(Vector3.up, oarlock - blade);
                 Transform arm = sign < 0 ? _lArm : _rArm, fore = sign < 0 ? _lFore : _rFore;
                 Transform hand = sign < 0 ? _lHand : _rHand;
                 // Elbows are pushed down and out so the arm does not lie straight along the oar.
-                Point(arm, fore, (blade - arm.position).normalized - up * 0.35f + outb * 0.10f * sign);
+                Point(arm, fore, (blade - arm.position).normalized - up * 0.35f + outboard * 0.10f * sign);
                 Point(fore, hand, blade - fore.position);
             }
-            if (_head != null && _headEnd != null) Point(_head, _headEnd, up + fwd * Draft);
+            if (_head != null && _headEnd != null) Point(_head, _headEnd, up + fwd * 0.25f);
         }
 
         // Turns the bone so the segment to its child points along the wanted direction; skipped when either

@@ -35,26 +35,26 @@ internal sealed class HalfBoatOmen : Omen
         float sight = Mathf.Clamp(Sea.SightDistance() * 1.1f, 60f, MaxSight);
         Rigidbody rb = ship.GetComponent<Rigidbody>();
         // Reversing counts as zero, so length cannot turn negative.
-        float keep = rb != null ? Mathf.Max(0f, Vector3.Dot(rb.linearVelocity, ship.transform.forward)) : 0f;
+        float speed = rb != null ? Mathf.Max(0f, Vector3.Dot(rb.linearVelocity, ship.transform.forward)) : 0f;
         // how long it keeps pace: twice the sight distance over the ship's forward speed plus the rowing speed
-        float length = Mathf.Clamp(2f * sight / (keep + RowSpeed), 35f, 150f);
+        float length = Mathf.Clamp(2f * sight / (speed + RowSpeed), 35f, 150f);
 
-        bool boarded = lateral != 0f;
+        bool held = lateral != 0f;
         // A given lateral gives a fixed 60 s and skips the random side.
-        if (boarded) length = 60f;
+        if (held) length = 60f;
         else
         {
             lateral = 35f + (float)rng.NextDouble() * 15f;
             if (rng.Next(2) == 0) lateral = -lateral;
         }
 
-        // One second beyond the boat's run, presumably so the boat finishes before Spawn's
+        // One second beyond the boat's run, so the boat finishes before Spawn's
         // lifetime ends.
         GameObject go = Visuals.Spawn("HalfBoat", ship.transform.position, Quaternion.identity, length + 1f);
         HalfBoat boat = go.AddComponent<HalfBoat>();
         // If Build fails, the spawned object is removed so nothing is left behind.
         if (!boat.Build()) { UnityEngine.Object.Destroy(go); return; }
-        boat.Begin(ship, length, lateral, sight, 3f + (float)rng.NextDouble() * 0.8f, boarded);
+        boat.Begin(ship, length, lateral, sight, 3f + (float)rng.NextDouble() * 0.8f, held);
     }
 }
 }
