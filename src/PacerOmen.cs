@@ -25,9 +25,9 @@ namespace BelowTheKeel
             float duration = Range(rng, 45f, 60f);
 
             // Lives a second past the swim; PacerBody also removes itself when the ship is gone.
-            GameObject culumn = Visuals.Spawn("Pacer", ship.transform.position, Quaternion.identity, duration + 1f);
-            PacerBody mouth = culumn.AddComponent<PacerBody>();
-            mouth.Init(ship, duration,
+            GameObject go = Visuals.Spawn("Pacer", ship.transform.position, Quaternion.identity, duration + 1f);
+            PacerBody body = go.AddComponent<PacerBody>();
+            body.Init(ship, duration,
                 float.IsNaN(lateral) ? Range(rng, -5f, 5f) : lateral,
                 float.IsNaN(depth) ? Range(rng, 6.5f, 8f) : depth,
                 Range(rng, 3.2f, 4.2f),

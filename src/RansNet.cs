@@ -130,21 +130,21 @@ namespace BelowTheKeel
             // Each limb bone is turned to point along a set direction in the body's space; the bone lengths stay the model's own.
             foreach (var side in new[] { "Left", "Right" })
             {
-                var out_ = side == "Left" ? -1f : 1f;
-                AddLimb(body, look, side + "Arm", side + "ForeArm", new Vector3(0.42f * out_, -1f, 0.25f));
-                AddLimb(body, look, side + "ForeArm", side + "Hand", new Vector3(0.30f * out_, -1f, 0.6f));
-                AddLimb(body, look, side + "Hand", side + "Hand_end", new Vector3(0.25f * out_, -0.9f, 0.6f));
+                var outward = side == "Left" ? -1f : 1f;
+                AddLimb(body, look, side + "Arm", side + "ForeArm", new Vector3(0.42f * outward, -1f, 0.25f));
+                AddLimb(body, look, side + "ForeArm", side + "Hand", new Vector3(0.30f * outward, -1f, 0.6f));
+                AddLimb(body, look, side + "Hand", side + "Hand_end", new Vector3(0.25f * outward, -0.9f, 0.6f));
                 // Legs hang almost straight down, leaning slightly inward: for the left leg, x is
                 // +0.07, toward the body's middle.
-                AddLimb(body, look, side + "UpLeg", side + "Leg", new Vector3(-0.07f * out_, -1f, 0f));
-                AddLimb(body, look, side + "Leg", side + "Foot", new Vector3(-0.03f * out_, -1f, 0f));
+                AddLimb(body, look, side + "UpLeg", side + "Leg", new Vector3(-0.07f * outward, -1f, 0f));
+                AddLimb(body, look, side + "Leg", side + "Foot", new Vector3(-0.03f * outward, -1f, 0f));
                 AddLimb(body, look, side + "Foot", side + "Foot_end", new Vector3(0f, -1f, 0.30f));
             }
-            var neck = Find(look.transform, "Head");
-            var head = Find(look.transform, "Head_end");
+            var head = Find(look.transform, "Head");
+            var headEnd = Find(look.transform, "Head_end");
             // Without both head bones the head is left in its own pose and never turns to the
             // player.
-            if (neck != null && head != null) body.Head = new Aim { Bone = neck, Child = head, Rest = neck.localRotation };
+            if (head != null && headEnd != null) body.Head = new Aim { Bone = head, Child = headEnd, Rest = head.localRotation };
             body.LeftToe = Find(look.transform, "LeftFoot_end");
             body.RightToe = Find(look.transform, "RightFoot_end");
             // The rope and the light are children of the net, not of the body, so Place moves them
@@ -221,8 +221,8 @@ namespace BelowTheKeel
         {
             // Without a ship the field keeps the place it was given and never ends early.
             if (_ship == null) return;
-            var body = _ship.GetComponent<Rigidbody>();
-            var velocity = body != null ? body.linearVelocity : Vector3.zero;
+            var rb = _ship.GetComponent<Rigidbody>();
+            var velocity = rb != null ? rb.linearVelocity : Vector3.zero;
             velocity.y = 0f;
             var position = _ship.transform.position;
             if (_age < FollowUntil)
@@ -239,7 +239,7 @@ namespace BelowTheKeel
                 var across = Vector3.Cross(Vector3.up, _along);
                 // Along is a fraction of the field length, and Across is in metres; with Along 0.5
                 // and a 28 m field, a body sits 14 m ahead of the middle.
-                foreach (var body_ in _bodies) body_.Offset = _along * (body_.Along * _field) + across * body_.Across;
+                foreach (var body in _bodies) body.Offset = _along * (body.Along * _field) + across * body.Across;
                 return;
             }
             // How far the field's middle still lies ahead of the ship along its track; it goes
@@ -260,8 +260,8 @@ namespace BelowTheKeel
             if (_openAt >= 0f && _age > _openAt + WatchAtLeast && _duration - _age > EyesCloseBeforeEnd)
             {
                 bool everyone = true;
-                foreach (var body_ in _bodies)
-                    if (Vector3.Dot(body_.T.position - position, _along) > -LeftBehind) { everyone = false; break; }
+                foreach (var body in _bodies)
+                    if (Vector3.Dot(body.T.position - position, _along) > -LeftBehind) { everyone = false; break; }
                 if (everyone)
                 {
                     // Leaves exactly enough time for the eyes to shut, then the drop begins
@@ -296,7 +296,7 @@ namespace BelowTheKeel
             // The light follows how far they have risen, and opening the eyes adds the last 15%.
             float light = (1f - Mathf.Clamp01(drop / HiddenDrop)) * (0.85f + 0.15f * eyes);
             // The sway fades out over two seconds after the eyes open.
-            float hidden = _openAt < 0f ? 1f : 1f - Mathf.Clamp01((_age - _openAt) / 2f);
+            float sway = _openAt < 0f ? 1f : 1f - Mathf.Clamp01((_age - _openAt) / 2f);
             var player = Player.m_localPlayer;
             foreach (var body in _bodies)
             {
@@ -313,7 +313,7 @@ namespace BelowTheKeel
                     float want = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg;
                     body.Yaw = Mathf.MoveTowardsAngle(body.Yaw, want, TurnSpeed * Time.deltaTime);
                 }
-                body.T.localRotation = Quaternion.Euler((body.Tilt + pitch * 0.5f) * hidden, body.Yaw + pitch * hidden, pitch * 0.7f * hidden);
+                body.T.localRotation = Quaternion.Euler((body.Tilt + pitch * 0.5f) * sway, body.Yaw + pitch * sway, pitch * 0.7f * sway);
                 Pose(body, eyes, player);
                 Ropes(body);
                 if (body.Glow != null)
@@ -377,7 +377,7 @@ namespace BelowTheKeel
             var swing = Quaternion.Euler(2f * Mathf.Sin((_age + b.Phase) * 0.4f), 0f, 2f * Mathf.Cos((_age + b.Phase) * 0.33f));
             var pull = swing * Vector3.down;
             var toes = (b.LeftToe.position + b.RightToe.position) * 0.5f;
-            b.Rope.position = toes + pull * HiddenDrop;
+            b.Rope.position = toes + pull * (RopeLength / 2f);
             b.Rope.rotation = Quaternion.FromToRotation(Vector3.up, -pull);
         }
 

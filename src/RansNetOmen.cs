@@ -50,11 +50,5 @@ namespace BelowTheKeel
         }
 
         private static float Range(System.Random rng, float min, float max) => min + (float) rng.NextDouble() * (max - min);
-
-        private static Vector3 Flat(Vector3 v)
-        {
-            v.y = 0f;
-            return v.sqrMagnitude > 1e-4f ? v.normalized : Vector3.forward;
-        }
     }
 }
