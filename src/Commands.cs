@@ -141,7 +141,7 @@ internal static class Commands
                     float w = float.TryParse(a[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float wv) ? wv : 36f;
                     // NaN means no depth was given; the omen then picks its own, reported below as
                     // 6-7 m.
-                    float depth = a.Length > 4 && float.TryParse(a[4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float dv2) ? dv2 : float.NaN;
+                    float depth = a.Length > 4 && float.TryParse(a[4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float dv) ? dv : float.NaN;
                     EyeOmen.Play(ship, (uint)Random.Range(int.MinValue, int.MaxValue), Mathf.Clamp(w, 2f, 120f), depth);
                     t.AddString($"Playing eye, {Mathf.Clamp(w, 2f, 120f):0} m across, top {(!float.IsNaN(depth) ? depth.ToString("0.#") + " m" : "6-7 m")} down");
                     break;
@@ -217,8 +217,7 @@ internal static class Commands
             case "pose":
             {
                 if (ship == null) { t.AddString("Not aboard a ship."); return; }
-                string r = RansNetOmen.Pose(ship);
-                t.AddString("One of Ran's drowned, above the water 7 m to starboard, for a minute (eyes open 11 s in): " + r);
+                t.AddString("One of Ran's drowned, above the water 7 m to starboard, for a minute (eyes open 11 s in): " + RansNetOmen.Pose(ship));
                 break;
             }
             case "depths":

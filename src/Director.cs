@@ -34,7 +34,7 @@ internal static class Director
 
         // Out of deep water an omen is withheld, and the open-sea clock stops rather than counting toward a
         // fail-safe that does nothing while the ship is ashore.
-        if (!Sea.IsDeep(ship.transform.position, out string where)) return;
+        if (!Sea.IsDeep(ship.transform.position, out _)) return;
         ulong id = ShipId(ship);
         bool rolled = Fires(id, slot, out Omen omen, out uint seed);
         bool failsafe = false;
@@ -112,10 +112,10 @@ internal static class Director
 
     static bool RawHit(ulong shipId, long slot)
     {
-        float e = Plugin.MinutesBetween.Value * 60f / (float)SlotSeconds;
+        float slots = Plugin.MinutesBetween.Value * 60f / (float)SlotSeconds;
         // Per-slot chance: MinutesBetween of 20 gives 40 slots, p = 1/40; at night it is scaled by
         // NightFactor.
-        float p = 1f / e;
+        float p = 1f / slots;
         if (EnvMan.IsNight()) p *= Plugin.NightFactor.Value;
         // Maps the 32-bit hash onto 0..1.
         return Hash(shipId, slot, 1) / 4294967295f < p;

@@ -38,11 +38,11 @@ namespace BelowTheKeel
                     return "Plate: " + plain;
                 }
                 // Find an unnamed layer (searching down from 31) to render the cut on by itself.
-                int hide = -1;
+                int spare = -1;
                 // Only layers 9 to 31 are tried; 0 to 8 are left alone.
-                for (int layer = 31; layer > 8 && hide < 0; layer--)
-                    if (string.IsNullOrEmpty(LayerMask.LayerToName(layer))) hide = layer;
-                if (hide < 0) return "No spare layer for a cut.";
+                for (int layer = 31; layer > 8 && spare < 0; layer--)
+                    if (string.IsNullOrEmpty(LayerMask.LayerToName(layer))) spare = layer;
+                if (spare < 0) return "No spare layer for a cut.";
                 // Move the meshes of the ship (or the omens) onto that layer, skipping water masks, shadow blobs and particles.
                 var moved = new System.Collections.Generic.List<(GameObject go, int layer)>();
                 // Plain mode never touches ship, but cut mode without omens needs a ship.
@@ -54,9 +54,9 @@ namespace BelowTheKeel
                         // cut.
                         if (sh.Contains("WaterMask") || sh.Contains("ShadowBlob") || sh.Contains("Particle")) continue;
                         moved.Add((r.gameObject, r.gameObject.layer));
-                        r.gameObject.layer = hide;
+                        r.gameObject.layer = spare;
                     }
-                cam.cullingMask = 1 << hide;
+                cam.cullingMask = 1 << spare;
                 cam.clearFlags = CameraClearFlags.SolidColor;
                 // Fog is per scene, not per camera: turn it off for the shots and put it back after.
                 bool fogged = RenderSettings.fog;
