@@ -15,7 +15,7 @@ namespace BelowTheKeel
         const float Lean = 6f;             // rocking forward at the rail, degrees
         const float BodyTilt = 0f;         // rolling whole body sideways, degrees
         const float StandBack = 0.42f;     // feet back of the rail's edge
-        const float RailBelowFeet = 1.05f; // hands rest this far past the edge
+        const float FeetBelowRail = 1.05f; // feet this far below the rail's top
         const float HeadDown = 22f;        // extra pitch of the head, looking down
         static Hands _current;
         internal static bool Markers;      // show where the hands land on the rail
@@ -51,11 +51,11 @@ namespace BelowTheKeel
                 return "No gunwale found in front of you: stand at the ship's side, facing over it.";
 
             var go = new GameObject("BelowTheKeel_Hands");
-            // The copy's feet stand StandBack short of where the rail begins, and RailBelowFeet
+            // The copy's feet stand StandBack short of where the rail begins, and FeetBelowRail
             // below its top. These are measured from the rail itself, not from where the player
             // stands.
             var feet = player.transform.position + fwd * (railDist - StandBack);
-            feet.y = railY - RailBelowFeet;
+            feet.y = railY - FeetBelowRail;
             go.transform.SetPositionAndRotation(feet, Quaternion.LookRotation(fwd));
             // Parenting with world position kept lets the pose ride along with the ship from here
             // on.
