@@ -138,12 +138,12 @@ internal static class Commands
                 {
                     // An unparseable width falls back to 36 m, and any width is clamped to 2-120 m
                     // before playing.
-                    float w = float.TryParse(a[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float wv) ? wv : 36f;
+                    float w = Mathf.Clamp(float.TryParse(a[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float wv) ? wv : 36f, 2f, 120f);
                     // NaN means no depth was given; the omen then picks its own, reported below as
                     // 6-7 m.
                     float depth = a.Length > 4 && float.TryParse(a[4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float dv) ? dv : float.NaN;
-                    EyeOmen.Play(ship, (uint)Random.Range(int.MinValue, int.MaxValue), Mathf.Clamp(w, 2f, 120f), depth);
-                    t.AddString($"Playing eye, {Mathf.Clamp(w, 2f, 120f):0} m across, top {(!float.IsNaN(depth) ? depth.ToString("0.#") + " m" : "6-7 m")} down");
+                    EyeOmen.Play(ship, (uint)Random.Range(int.MinValue, int.MaxValue), w, depth);
+                    t.AddString($"Playing eye, {w:0} m across, top {(!float.IsNaN(depth) ? depth.ToString("0.#") + " m" : "6-7 m")} down");
                     break;
                 }
                 // keel play pacer 26: the pacer 26 m off the side; keel play pacer 26 -5: and how far down its middle is.
@@ -176,8 +176,9 @@ internal static class Commands
                     float side = a.Length > 4 && float.TryParse(a[4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : 12f;
                     // Keeps the sign as the side and clamps the distance to 4-200 m: near 2
                     // becomes 4 m to starboard, near -500 becomes 200 m to port.
-                    HalfBoatOmen.Play(ship, (uint)Random.Range(int.MinValue, int.MaxValue), Mathf.Sign(side) * Mathf.Clamp(Mathf.Abs(side), 4f, 200f));
-                    t.AddString($"Half-boat holding {Mathf.Clamp(Mathf.Abs(side), 4f, 200f):0} m to {(side < 0 ? "port" : "starboard")} for a minute; ship at {ship.transform.position.x:0.0} {ship.transform.position.z:0.0}, heading {ship.transform.eulerAngles.y:0}");
+                    side = Mathf.Sign(side) * Mathf.Clamp(Mathf.Abs(side), 4f, 200f);
+                    HalfBoatOmen.Play(ship, (uint)Random.Range(int.MinValue, int.MaxValue), side);
+                    t.AddString($"Half-boat holding {Mathf.Abs(side):0} m to {(side < 0 ? "port" : "starboard")} for a minute; ship at {ship.transform.position.x:0.0} {ship.transform.position.z:0.0}, heading {ship.transform.eulerAngles.y:0}");
                     break;
                 }
                 o.Play(ship, (uint)Random.Range(int.MinValue, int.MaxValue));
